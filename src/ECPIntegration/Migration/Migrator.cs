@@ -1,0 +1,567 @@
+using ECPLib.Common.Checkup.Models;
+using ECPLib.Checkup.Models;
+using ECPLib.Common.General.Models;
+using ECPLib.Common.Patient.Models;
+using RENRILIO.CoreLib.Data;
+using RENRILIO.CoreLib.Data.Enums;
+using RENRILIO.CoreLib.Entities;
+using RENRILIO.CoreLib.Services.Interfaces;
+using RENRILIO.CoreLib.Services.Repositories;
+using RENRILIO.ECPIntegration.Constants;
+using RENRILIO.ECPIntegration.Json;
+using RENRILIO.ECPIntegration.Migration.Lib;
+using RENRILIO.ECPIntegration.Storage;
+using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
+using MongoDB.Driver;
+using Newtonsoft.Json;
+using SM.Measurer.Services;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using UMKBCoreAPI.Api;
+using UMKBCoreAPI.Api.Keys;
+using UMKBCoreAPI.Interfaces;
+using UMKBCoreAPI.Models.Api.Responses;
+using UMKBCryptography;
+
+namespace RENRILIO.ECPIntegration.Migration
+{
+    public class Migrator
+    {
+        internal const string Password = "<encryption-password>";
+
+        private readonly IEMCWriter _writer;
+        private readonly WarningsRepo _wr;
+        private readonly IEMCReader _reader;
+        private readonly IECPRepository _eCPRepository;
+        private readonly RENRILIORecordsRepository _repository;
+
+        public readonly MigrationState state = new MigrationState();
+
+        /// <summary>
+        /// Class maps can be registered only once per process. The checks let several Migrator
+        /// instances coexist, and extra BSON elements are ignored so that unknown source fields do
+        /// not fail deserialization.
+        /// </summary>
+        static Migrator()
+        {
+            if (!BsonClassMap.IsClassMapRegistered(typeof(Alert)))
+            {
+                BsonClassMap.RegisterClassMap<Alert>(cm =>
+                {
+                    cm.AutoMap();
+                    // The source documents use lower-case field names, so each member is mapped
+                    // explicitly.
+                    cm.MapMember(p => p.Code).SetElementName("code");
+                    cm.MapMember(p => p.Level).SetElementName("level");
+                    cm.MapMember(p => p.Sticky).SetElementName("sticky");
+                    cm.MapMember(p => p.Message).SetElementName("message");
+                    cm.MapMember(p => p.Title).SetElementName("title");
+                    cm.SetIgnoreExtraElements(true);
+                });
+            }
+
+            if (!BsonClassMap.IsClassMapRegistered(typeof(CheckLog)))
+            {
+                BsonClassMap.RegisterClassMap<CheckLog>(cm =>
+                {
+                    cm.AutoMap();
+                    cm.SetIgnoreExtraElements(true);
+                });
+            }
+        }
+
+        public Migrator(IEMCWriter writer, IEMCReader reader, RENRILIORecordsRepository repository)
+        {
+            _writer = writer;
+            _reader = reader;
+            _wr = new WarningsRepo(new UmkbApiWeb(new MainKeys() { Umkb = new KeysUmkb()
+            {
+                GetBelWhere = "<umkb-api-key>"
+            }}, "https://terminology.api.example"));
+            _eCPRepository = new ECPRepository(
+                reader, writer,
+                new EntitiesRepository(new UmkbApiWeb("https://terminology.api.example"), new ErsatzMeasurerProvider()),
+                new ErsatzMeasurerProvider(),
+                _wr
+            );
+            _repository = repository;
+        }
+        /// <summary>
+        /// The order of stages matters. WriteDisiseasesHistory fills the MigrationLogs links that
+        /// LoadCollections reads, so protocols converted before that stage would get no diagnosis.
+        /// The same bound is used as the closing time of the last disease records and as the
+        /// patients' creation bound.
+        /// </summary>
+        public async Task Convert(string connectionString)
+        {
+            DateTime bound = DateTime.UtcNow;
+            this.state.Stage = "started";
+            await ConvertPatients(connectionString, bound);
+            this.state.Stage = "patients current info done";
+            Dictionary<ulong, List<CheckLog2>> data = await GetData(connectionString);
+            this.state.Stage = "checklogs readed";
+            await WriteDisiseasesHistory(data, bound);
+            this.state.Stage = "diseseasesd processed";
+            // GetData already counted protocols into this counter, so it is reset before
+            // LoadCollections reads the same collections again.
+            this.state.TotalECPProtocolsReaded = 0;
+            this.state.ProcessedCollections.Enqueue("next processing");
+            await LoadCollections(connectionString);
+            this.state.Stage = "finished";
+            this.state.Stage = $"Finished. Failed warnings codes: {JsonConvert.SerializeObject(_wr.failedCodes.Keys.ToList())}";
+        }
+
+        /// <summary>
+        /// Second pass over all protocol collections. Each protocol becomes a record tree with its
+        /// diagnosis link and any resolved clinical warnings, written as one tree per protocol.
+        /// </summary>
+        public async Task LoadCollections(string connectionString)
+        {
+            Encryptor encryptor2 = new Encryptor(Password);
+            // The link store is read from the MONGO_DB_CNNSTR database, not from the source
+            // connection string.
+            string pgCnnstr = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
+            MongoClient mongoClient2 = new MongoClient(pgCnnstr);
+            IMongoDatabase mapperDb = mongoClient2.GetDatabase("RENRILIO", null);
+            IMongoCollection<ProtDiaLink> mapper = mapperDb.GetCollection<ProtDiaLink>("MigrationLogs", null);
+            List<ProtDiaLink> links = await mapper.Find(Builders<ProtDiaLink>.Filter.Empty, (FindOptions)null).ToListAsync<ProtDiaLink>(default(CancellationToken));
+            Dictionary<string, ProtDiaLink> indexed = new Dictionary<string, ProtDiaLink>();
+            try
+            {
+                // Duplicate ids make ToDictionary throw. The index then stays empty, and every
+                // protocol is converted without a diagnosis.
+                indexed = links.ToDictionary<ProtDiaLink, string>((ProtDiaLink l) => l.id);
+            }
+            catch
+            {
+            }
+            List<string> stopList = new List<string>();
+            MongoClient mongoClient = new MongoClient(connectionString);
+            IMongoDatabase db = mongoClient.GetDatabase("ECP_Protocols", null);
+            List<string> names = await db.ListCollectionNames(default(ListCollectionNamesOptions), default(CancellationToken)).ToListAsync<string>(default(CancellationToken));
+            names = this.SortCollectionNames(names);
+            bool brea = false;
+            foreach (string name in names)
+            {
+                List<BsonDocument> docs = await db.GetCollection<BsonDocument>(name, null).Find(Builders<BsonDocument>.Filter.Empty, (FindOptions)null).ToListAsync<BsonDocument>(default(CancellationToken));
+                this.state.TotalECPProtocolsReaded += docs.Count;
+                // The documents are read and counted before this check, so the collection that
+                // triggers a break is still counted in TotalECPProtocolsReaded.
+                if (brea)
+                {
+                    break;
+                }
+                foreach (BsonDocument bson in docs)
+                {
+                    try
+                    {
+                        CheckLog doc3 = BsonSerializer.Deserialize<CheckLog>(bson, null);
+                        if (!stopList.Contains(doc3.patientid))
+                        {
+                            Guid? diag = null;
+                            List<string> disiseas = new List<string>();
+                            ProtDiaLink pdl;
+                            if (indexed.TryGetValue(doc3.id, out pdl))
+                            {
+                                diag = new Guid?(pdl.Diagnosis);
+                                disiseas = pdl.disiseas;
+                                this.state.TotalProtocolsConvertedWithDiagnos++;
+                            }
+                            List<RENRILIORecord> res;
+                            // res[0] is treated as the protocol header. The records below copy its
+                            // patient, doctor, clinic, status and times.
+                            ConverterMigration.Convert2(doc3, true, diag, disiseas, out res);
+                            List<RENRILIORecord> recs;
+                            ConverterMigration.GetPatientsDiseseases(doc3.patient, res[0].PatientId, res[0].DoctorId, res[0].ClinicId, res[0].DepartmentId, new RENRILIODataStatus?(res[0].Status), new DateTime?(res[0].CancellationTime), new DateTime?(res[0].CreationTime), out recs);
+                            if (res.Any())
+                            {
+                                if (doc3.warnings != null)
+                                {
+                                    List<(string, Warning)> warnings = Converter.ProcessWarnings(doc3.warnings);
+                                    foreach ((string, Warning) w in warnings)
+                                    {
+                                        if (w.Item2 != null)
+                                        {
+                                            try
+                                            {
+                                                // Warning codes are resolved through the terminology
+                                                // service. A null id skips the warning, and a failed
+                                                // lookup is logged without dropping the protocol.
+                                                ulong? wid = await _wr.Get(w.Item1);
+                                                if (wid != null)
+                                                {
+                                                    // Level 0xFD together with StartId = HeaderId ties
+                                                    // the warning to this protocol's header in the tree.
+                                                    RENRILIORecord record = new RENRILIORecord()
+                                                    {
+                                                        PatientId = res[0].PatientId,
+                                                        DoctorId = res[0].DoctorId,
+                                                        ClinicId = res[0].ClinicId,
+                                                        DepartmentId = res[0].DepartmentId,
+                                                        CreationTime = res[0].CreationTime,
+                                                        CancellationTime = res[0].CancellationTime,
+                                                        Status = res[0].Status,
+                                                        HeaderId = res[0].HeaderId,
+                                                        RootId = res[0].RootId,
+                                                        Type = RENRILIODataType.Warning,
+                                                        EndId = wid.Value,
+                                                        Level = 0xFD,
+                                                        StartId = res[0].HeaderId,
+                                                        ValueA = w.Item2.value,
+                                                        BsonValue = w.Item2.ToBsonDocument(null, null),
+                                                    };
+                                                    res.Add(record);
+                                                }
+                                            } catch (Exception ex)
+                                            {
+                                                Console.WriteLine(ex.Message);
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                            int num = this.state.TotalProtocolsConverted;
+                            this.state.TotalProtocolsConverted = num + 1;
+                            num = this.state.TotalRecordsCreated;
+                            this.state.TotalRecordsCreated = num + res.Count;
+                            // Counters are updated around the write, so a failed write leaves
+                            // TotalRecordsCreated above TotalRecordsSaved by that protocol's
+                            // record count.
+                            await this._writer.AddRecordsTree(res);
+                            num = this.state.TotalRecordsSaved;
+                            this.state.TotalRecordsSaved = num + res.Count;
+                            res = (List<RENRILIORecord>?)null;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.Message);
+                        this.state.TotalErrors++;
+                    }
+                }
+                this.state.ProcessedCollections.Enqueue(name);
+            }
+        }
+        /// <summary>
+        /// Groups every protocol by numeric patient id and sorts each group with CheckLogComparer.
+        /// WriteDisiseasesHistory depends on that order.
+        /// </summary>
+        public async Task<Dictionary<ulong, List<CheckLog2>>> GetData(string connectionString)
+        {
+            await Task.Delay(0);
+            string pgCnnstr = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
+            MongoClient mongoClient3 = new MongoClient(pgCnnstr);
+            Encryptor encryptor = new Encryptor(Password);
+            List<RENRILIORecord> buffer = new List<RENRILIORecord>();
+            CheckLogComparer comparer = new CheckLogComparer();
+            Dictionary<ulong, List<CheckLog2>> data = new Dictionary<ulong, List<CheckLog2>>();
+            List<ECPLib.Common.Patient.Models.Patient> patientList = new List<ECPLib.Common.Patient.Models.Patient>();
+            MongoClient mongoClient2 = new MongoClient(connectionString);
+            IMongoDatabase db = mongoClient2.GetDatabase("ECP_Protocols", null);
+            bool brea = false;
+            List<string> names = db.ListCollectionNames((ListCollectionNamesOptions)null, default(CancellationToken)).ToList<string>(default(CancellationToken));
+            names = this.SortCollectionNames(names);
+            foreach (string name in names)
+            {
+                Console.WriteLine();
+                Console.WriteLine(name);
+                this.state.ProcessedCollections.Enqueue(name);
+                List<BsonDocument> cur = new List<BsonDocument>();
+                if (brea)
+                {
+                    break;
+                }
+                IFindFluent<BsonDocument, BsonDocument> find = db.GetCollection<BsonDocument>(name, null).Find<BsonDocument>(Builders<BsonDocument>.Filter.Empty, (FindOptions)null);
+                using IAsyncCursor<BsonDocument> cursor = find.ToCursor(default(CancellationToken));
+                // The whole collection is buffered before deserializing, so the cursor is fully
+                // read even when some documents fail to convert.
+                while (cursor.MoveNext(default))
+                {
+                    foreach (BsonDocument bcd in cursor.Current)
+                    {
+                        cur.Add(bcd);
+                    }
+                }
+                foreach (BsonDocument bson in cur)
+                {
+                    try
+                    {
+                        CheckLog2 doc3 = BsonSerializer.Deserialize<CheckLog2>(bson, null);
+                        ulong pid;
+                        // Protocols without a patient or with a non-numeric patient id are skipped
+                        // silently. They count neither as read nor as errors.
+                        if (doc3.patient is not null && ulong.TryParse(doc3.patient.id, out pid))
+                        {
+                            if (!data.ContainsKey(pid))
+                            {
+                                data.TryAdd(pid, new());
+                            }
+                            data[pid].Add(doc3);
+
+                            this.state.TotalECPProtocolsReaded++;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        this.state.TotalErrors++;
+                        Console.WriteLine(ex.Message);
+                    }
+                }    
+            }
+            foreach(List<CheckLog2> logs in data.Values)
+                logs.Sort(comparer);
+
+            return data;
+        }
+
+        /// <summary>
+        /// Walks each patient's protocols in the order set by CheckLogComparer in GetData and keeps
+        /// one open block of disease records in the buffer. When the disease set changes, the
+        /// buffered block is closed at the new protocol's creation time and written, and the new
+        /// block takes its place.
+        /// </summary>
+        public async Task WriteDisiseasesHistory(Dictionary<ulong, List<CheckLog2>> data, DateTime bound)
+        {
+            Encryptor encryptor2 = new Encryptor(Password);
+
+            string pgCnnstr = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
+            MongoClient mongoClient2 = new MongoClient(pgCnnstr);
+            IMongoDatabase mapperDb = mongoClient2.GetDatabase("RENRILIO", null);
+            IMongoCollection<ProtDiaLink> mapper = mapperDb.GetCollection<ProtDiaLink>("MigrationLogs", null);
+
+            List<string> stopListProtocols = new List<string>();
+
+            foreach (ulong key in data.Keys)
+            {
+                try
+                {
+                    List<RENRILIORecord> buffer = new List<RENRILIORecord>();
+                    var docs = data[key];
+                    Guid? lastDiagnosis = null;
+                    List<Concept> PatientDiseases = new List<Concept>();
+                    // An exception in one protocol is swallowed and the loop moves on to the next
+                    // protocol, keeping the current buffer and diagnosis.
+                    for (int j = 0; j < docs.Count; j++)
+                    {
+                        try
+                        {
+                            CheckLog2 doc = docs[j];
+                            
+                            var cur = doc.patient.disease;
+                            if(cur != null && cur.Count > 0)
+                            {
+                                bool update = false;
+                                // The sets are compared by concept id in both directions, so only
+                                // an added or removed disease starts a new block. Reordering or
+                                // repeated protocols with the same diseases leave the buffer open.
+                                foreach (Concept c in cur)
+                                {
+                                    if (PatientDiseases.FirstOrDefault(d => d.id == c.id) == null)
+                                        update = true;
+                                }
+                                foreach (Concept c in PatientDiseases)
+                                {
+                                    if (cur.FirstOrDefault(d => d.id == c.id) == null)
+                                        update = true;
+                                }
+
+                                if (update)
+                                {
+                                    
+                                    ConverterMigration.Convert(doc, true, out List<RENRILIORecord> res);
+                                    // The status is System and the cancellation time is the
+                                    // migration bound, so a block that is never superseded stays
+                                    // valid up to the start of the migration.
+                                    ConverterMigration.GetPatientsDiseseases(doc.patient, key, res[0].DoctorId, res[0].ClinicId, res[0].DepartmentId,
+                                        RENRILIODataStatus.System, bound,
+                                        res[0].CreationTime, out List<RENRILIORecord> recs);
+                                    this.state.TotalRecordsCreated += recs.Count;
+                                    PatientDiseases = cur;
+                                    // The first disease record identifies the diagnosis. Every
+                                    // later protocol with the same disease set links to it through
+                                    // MigrationLogs.
+                                    lastDiagnosis = recs[0].Id.Guid;
+                                    foreach (RENRILIORecord rec in buffer)
+                                    {
+                                        // Close the previous block exactly where the new one
+                                        // starts, so the two periods do not overlap.
+                                        rec.CancellationTime = recs[0].CreationTime;
+                                    }
+                                    if (buffer.Any())
+                                    {
+                                        await this._writer.AddRecordsTree(buffer);
+                                        this.state.TotalRecordsSaved += buffer.Count;
+                                        buffer.Clear();
+                                    }
+                                    buffer = recs;
+                                    recs = (List<RENRILIORecord>?)null;
+                                }
+                            }
+                            else
+                            {
+                                // A protocol without diseases ends the current block at its own
+                                // creation time. It also clears the diagnosis, so later protocols
+                                // get no link until diseases appear again.
+                                ConverterMigration.Convert(doc, true, out List<RENRILIORecord> res);
+                                // список записей, которые надо закрыть датой текущей анкеты. то есть, появился новый список болезней в таблице [additional]. здесь нет текущей болезни.
+                                foreach (RENRILIORecord rec in buffer)
+                                {
+                                    rec.CancellationTime = res[0].CreationTime;
+                                }
+                                if (buffer.Any())
+                                {
+                                    await this._writer.AddRecordsTree(buffer);
+                                    this.state.TotalRecordsSaved += buffer.Count;
+                                    buffer.Clear();
+                                }
+                                lastDiagnosis = null;
+                                PatientDiseases = [];
+                            }
+                            // One link is stored per protocol id. LoadCollections builds a
+                            // dictionary keyed by this id.
+                            if(lastDiagnosis != null)
+                                await mapper.InsertOneAsync(new ProtDiaLink
+                                {
+                                    id = doc.id,
+                                    Diagnosis = lastDiagnosis.Value,
+                                    disiseas = PatientDiseases.Select(d => d.id).ToList()
+                                });
+                            doc.Diagnosis = lastDiagnosis;
+                        }
+                        catch
+                        {
+                        }
+                    }
+                    // The last block of a patient keeps the bound as its cancellation time set
+                    // above.
+                    if (buffer.Any())
+                    {
+                        await this._writer.AddRecordsTree(buffer);
+                        this.state.TotalRecordsSaved += buffer.Count;
+                        buffer.Clear();
+                    }
+                    lastDiagnosis = default;
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.Message);
+                    this.state.TotalErrors = this.state.TotalErrors + 1;
+                }
+                // The patient's protocol list is dropped once processed to release memory before
+                // the next patient.
+                data.Remove(key, out List<CheckLog2> d);
+                d.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Collection names must start with "year_month", for example "2023_05_x": the first two
+        /// parts joined give 202305, which sorts chronologically. A name with fewer than two
+        /// underscore parts or non-numeric parts throws here and aborts the whole sort.
+        /// </summary>
+        private List<string> SortCollectionNames(List<string> names)
+        {
+            List<int> ns = names.Select(n =>
+            {
+                var cut = n.Split("_");
+                return int.Parse(cut[0] + cut[1]);
+            }
+            ).ToList();
+            ns.Sort();
+            // Rebuild "year_month" from the sorted number: 202305 gives year 2023 and month 5,
+            // written as "2023_05". Anything after the second part of the original name is not
+            // restored, so collections are looked up by this rebuilt name.
+            return ns.Select(n =>
+            {
+                int year = n / 100;
+                int month = n - year * 100;
+                return year.ToString() + "_" + (month >= 10 ? month.ToString() : "0" + month.ToString());
+            }).ToList();
+        }
+
+        /// <summary>
+        /// Writes each patient's current data as User-status records. Patients whose id is not
+        /// numeric are skipped.
+        /// </summary>
+        public async Task ConvertPatients(string connectionString, DateTime? _bound = null)
+        {
+            List<string> stopList = new List<string> { };
+            List<ECPLib.Common.Patient.Models.Patient> patients;
+            DateTime bound = _bound ?? DateTime.UtcNow;
+            Encryptor encryptor = new Encryptor(Password);
+            MongoClient mongoClient = new MongoClient(connectionString);
+            IMongoDatabase db = mongoClient.GetDatabase("ECP_Protocols", null);
+            IMongoDatabase db2 = mongoClient.GetDatabase("ECP", null);
+            IMongoCollection<ECPLib.Common.Patient.Models.Patient> pats = db2.GetCollection<ECPLib.Common.Patient.Models.Patient>("Patients", null);
+            patients = await pats.Find(Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Empty, (FindOptions)null).ToListAsync<ECPLib.Common.Patient.Models.Patient>(default(CancellationToken));
+            // The year 3000 is the open-ended cancellation time for current patient data.
+            DateTime date = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime end = new DateTime(3000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            foreach (ECPLib.Common.Patient.Models.Patient pat in patients)
+            {
+                ulong id;
+                if (!stopList.Contains(pat.id) && ulong.TryParse(pat.id, out id))
+                {
+                    try
+                    {
+                        // A decryption failure is ignored, and the patient is converted with the
+                        // values as stored.
+                        Cipher.DecryptPatient(pat, encryptor);
+                    }
+                    catch (Exception ex)
+                    {
+                    }
+                    // A conversion or write failure for one patient is swallowed and is not
+                    // counted in TotalErrors.
+                    try
+                    {
+                        List<RENRILIORecord> records;
+                        ConverterMigration.ConvertPatient(pat, id, ECPSystemConstants.SystemECPDoctor, ECPSystemConstants.SystemECPLPU, null, new RENRILIODataStatus?(RENRILIODataStatus.User),  end, bound, out records);
+                        int num = this.state.TotalRecordsCreated;
+                        this.state.TotalRecordsCreated = num + records.Count;
+                        await this._writer.AddRecordsTree(records);
+                        num = this.state.TotalRecordsSaved;
+                        this.state.TotalRecordsSaved = num + records.Count;
+                        records = null;
+                    }
+                    catch (Exception ex)
+                    {
+                    }
+                }
+            }
+        }
+
+
+
+        /// <summary>
+        /// Converts a single patient by id with the current time as bound. A missing patient leaves
+        /// pat null, and that null is passed on to the conversion.
+        /// </summary>
+        public async Task ConvertPatient(string connectionString, ulong id)
+        {
+            DateTime end = new DateTime(3000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            
+            Encryptor encryptor = new Encryptor(Password);
+            MongoClient mongoClient = new MongoClient(connectionString);
+            IMongoDatabase db2 = mongoClient.GetDatabase("ECP", null);
+            IMongoCollection<ECPLib.Common.Patient.Models.Patient> pats = db2.GetCollection<ECPLib.Common.Patient.Models.Patient>("Patients", null);
+            ECPLib.Common.Patient.Models.Patient pat = await pats.Find(Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Eq<string>((ECPLib.Common.Patient.Models.Patient p) => p.id, id.ToString()), (FindOptions)null).FirstOrDefaultAsync<ECPLib.Common.Patient.Models.Patient>(default(CancellationToken));
+            try
+            {
+                ECPLib.Common.Patient.Models.Patient obj = pat;
+                Cipher.DecryptPatient(obj, encryptor);
+            }
+            catch
+            {
+            }
+            List<RENRILIORecord> records;
+            ConverterMigration.ConvertPatient(pat, id, ECPSystemConstants.SystemECPDoctor, ECPSystemConstants.SystemECPLPU, null, new RENRILIODataStatus?(RENRILIODataStatus.User), end, DateTime.UtcNow, out records);
+            await this._writer.AddRecordsTree(records);
+        }
+    }
+}
