@@ -4,11 +4,9 @@ using ECPLib.Common.General.Models;
 using ECPLib.Common.Patient.Models;
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Data.Enums;
-using RENRILIO.CoreLib.Entities;
 using RENRILIO.CoreLib.Services.Interfaces;
 using RENRILIO.CoreLib.Services.Repositories;
 using RENRILIO.ECPIntegration.Constants;
-using RENRILIO.ECPIntegration.Json;
 using RENRILIO.ECPIntegration.Migration.Lib;
 using RENRILIO.ECPIntegration.Storage;
 using MongoDB.Bson;
@@ -24,8 +22,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using UMKBCoreAPI.Api;
 using UMKBCoreAPI.Api.Keys;
-using UMKBCoreAPI.Interfaces;
-using UMKBCoreAPI.Models.Api.Responses;
 using UMKBCryptography;
 
 namespace RENRILIO.ECPIntegration.Migration
@@ -82,10 +78,10 @@ namespace RENRILIO.ECPIntegration.Migration
             _wr = new WarningsRepo(new UmkbApiWeb(new MainKeys() { Umkb = new KeysUmkb()
             {
                 GetBelWhere = "<umkb-api-key>"
-            }}, "https://terminology.api.example"));
+            }}, Environment.GetEnvironmentVariable("UMKB_API_URL") ?? "https://terminology.api.example"));
             _eCPRepository = new ECPRepository(
                 reader, writer,
-                new EntitiesRepository(new UmkbApiWeb("https://terminology.api.example"), new ErsatzMeasurerProvider()),
+                new EntitiesRepository(new UmkbApiWeb(Environment.GetEnvironmentVariable("UMKB_API_URL") ?? "https://terminology.api.example"), new ErsatzMeasurerProvider()),
                 new ErsatzMeasurerProvider(),
                 _wr
             );

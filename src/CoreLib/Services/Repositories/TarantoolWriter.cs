@@ -1,6 +1,6 @@
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Exceptions;
-using RENRILIO.CoreLib.Interfaces;
+using Enums = RENRILIO.CoreLib.Data.Enums;
 using Newtonsoft.Json;
 using ProGaudi.Tarantool.Client;
 using ProGaudi.Tarantool.Client.Model;
@@ -33,7 +33,7 @@ namespace RENRILIO.CoreLib.Services.Repositories
             {
                 // Only record types up to Allergy in enum order are sent; later types are dropped
                 // silently. An empty input still calls the function with an empty array.
-                var data = records.Where(r => r.Type <= Enums.RENRILIORecordType.Allergy).Select(item => item.GetTarantoolTuple()).ToArray();
+                var data = records.Where(r => r.Type <= Enums.RENRILIODataType.Allergy).Select(item => item.GetTarantoolTuple()).ToArray();
                 var args = TarantoolTuple.Create(data);
                 var result = await _box.Call<TarantoolTuple<TarantoolTuple<
                                                                 TarantoolTuple<byte[], byte[], byte[], byte[], byte[], byte[]>,

@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using Microsoft.AspNetCore.Mvc;
 using System.Threading.Tasks;
 using System.Linq;
-using ECPLib.Common.Billing.Client;
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Services.Repositories;
 using RENRILIO.ECPIntegration.Migration.Lib;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
-using SM.Measurer.Core;
 
 namespace RENRILIO.ECPIntegration.Migration.Controllers
 {

@@ -8,11 +8,7 @@ using System.Security.Cryptography;
 using RENRILIO.CoreLib.Data;
 using RENRILIO.CoreLib.Services.Repositories;
 using MongoDB.Bson.IO;
-using ECPLib.Common.Billing.Client;
-using RENRILIO.CoreLib.Entities;
-using RENRILIO.ECPIntegration.Lib.Entities;
 using RENRILIO.CoreLib.Services;
-using RENRILIO.CoreLib.Data.Transforms.v2;
 using Newtonsoft.Json;
 
 namespace RENRILIO.ECPIntegration.Migration.Lib
