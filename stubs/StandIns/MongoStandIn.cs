@@ -3,7 +3,6 @@
 // service uses (hello/isMaster, ping, listCollections, find, getMore, killCursors, insert); any
 // other is CommandNotFound. With a data folder it loads DIR/<database>/<collection>.json (an array
 // in extended JSON) at start and writes a collection's file back after each insert.
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using MongoDB.Bson;
@@ -30,17 +29,7 @@ public class MongoStandIn
     }
 
     /// <summary>Listens on the port (0: a free one) and returns the port.</summary>
-    public int Start(int port)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, port);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-                _ = Serve(await listener.AcceptTcpClientAsync());
-        });
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
+    public int Start(int port) => Loopback.Listen(port, Serve);
 
     private async Task Serve(TcpClient client)
     {

@@ -1,7 +1,6 @@
 // Stand-in for a Tarantool server (none can be had here): answers the ProGaudi.Tarantool.Client
 // replacement's JSON lines on 127.0.0.1 and holds the one stored function the service calls,
 // renrilio_save_records, over records kept in memory.
-using System.Net;
 using System.Net.Sockets;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -14,17 +13,7 @@ public class TarantoolStandIn
     public readonly Dictionary<string, JArray> Records = new();
 
     /// <summary>Listens on the port (0: a free one) and returns the port.</summary>
-    public int Start(int port)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, port);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-                _ = Serve(await listener.AcceptTcpClientAsync());
-        });
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
+    public int Start(int port) => Loopback.Listen(port, Serve);
 
     private async Task Serve(TcpClient client)
     {
