@@ -47,7 +47,7 @@ public class MigrationJobTests : IDisposable
 
     private static string Protocol(string id, int patient, long date, string diseases, string warnings = "") =>
         $$"""
-        { _id: "{{id}}", patientid: "{{patient}}", doctor_id: "7", clinic_id: "8", date: NumberLong({{date}}), repeal: false,
+        { _id: "{{id}}", patientid: "{{patient}}", doctor_id: "7", clinic_id: "8", dep_id: "9", date: NumberLong({{date}}), repeal: false,
           patient: { _id: "{{patient}}", disease: [{{diseases}}] },
           drugs: [{ _id: "300", key: "Aspirin", date: NumberLong(0), end_date: NumberLong(0), repeal: false }],
           liquids: [], warnings: [{{warnings}}] }
@@ -65,10 +65,12 @@ public class MigrationJobTests : IDisposable
     {
         Collection<BsonDocument>("ECP", "Patients").InsertMany([
             BsonDocument.Parse("""{ _id: "1", sex: "m", weight: 80.0 }"""), BsonDocument.Parse("""{ _id: "2", sex: "f" }""")]);
-        Collection<BsonDocument>("ECP_Protocols", "2024_01").InsertMany([
+        Collection<BsonDocument>("ECP_Protocols", "2024_01").InsertOne(
             BsonDocument.Parse(Protocol("65920000a1b2c3d4e5f60001", 1, Jan, """{ _id: "500" }""",
-                """{ code: "W-KNOWN", level: 2, title: "t", message: "m" }, { code: "W-UNKNOWN", level: 1 }""")),
-            BsonDocument.Parse(Protocol("65920000a1b2c3d4e5f60003", 2, Jan, """{ _id: "600" }"""))]);
+                """{ code: "W-KNOWN", level: 2, title: "t", message: "m" }, { code: "W-UNKNOWN", level: 1 }""")));
+        // A second collection of the same month, its name with a suffix.
+        Collection<BsonDocument>("ECP_Protocols", "2024_01_b").InsertOne(
+            BsonDocument.Parse(Protocol("65920000a1b2c3d4e5f60003", 2, Jan, """{ _id: "600" }""")));
         Collection<BsonDocument>("ECP_Protocols", "2024_02").InsertOne(
             BsonDocument.Parse(Protocol("65bb0000a1b2c3d4e5f60002", 1, Feb, """{ _id: "500" }, { _id: "501" }""")));
 
@@ -95,6 +97,8 @@ public class MigrationJobTests : IDisposable
             r => Assert.Equal(protocols[0].StartId.Guid, r.RootId.Guid));
         var warning = Assert.Single(records, r => r.Type == RENRILIODataType.Warning);
         Assert.Equal((9001UL, 0xFD, 2.0), (warning.EndId, warning.Level, warning.ValueA));
+        // The protocols' department reaches every record they give, disease concepts included.
+        Assert.All(records.Where(r => r.Status != RENRILIODataStatus.User), r => Assert.Equal(9UL, r.DepartmentId));
         Assert.Equal(records.Single(r => r.EndId == ConverterConstants.Pharm && r.Id.Guid == warning.HeaderId.Guid).Id.Guid, warning.StartId.Guid);
     }
 

@@ -22,10 +22,11 @@ namespace ProGaudi.Tarantool.Client
         public int Port { get; }
     }
 
-    public class Box
+    public class Box : IDisposable
     {
         internal static readonly JsonSerializerSettings Json = new() { Converters = { new TupleConverter() } };
         private readonly ClientOptions _options;
+        private TcpClient _client;
         private StreamReader _reader;
         private StreamWriter _writer;
 
@@ -36,11 +37,13 @@ namespace ProGaudi.Tarantool.Client
 
         public async Task Connect()
         {
-            var client = new TcpClient();
+            var client = _client = new TcpClient();
             await client.ConnectAsync(_options.Host, _options.Port);
             _reader = new StreamReader(client.GetStream());
             _writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
         }
+
+        public void Dispose() => _client?.Dispose();
 
         public async Task<DataResponse<TResult[]>> Call<TArgs, TResult>(string functionName, TArgs args)
         {

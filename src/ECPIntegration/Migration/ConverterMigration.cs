@@ -52,7 +52,8 @@ internal static class ConverterMigration
                 aContentC: ValueCContentType.Null, aContentD: ValueDContentType.Null),
             ClinicId = clinicId,
             PatientId = patientId,
-            DoctorId = doctorId
+            DoctorId = doctorId,
+            DepartmentId = departmentId
         };
     }
     /// <summary>
@@ -471,6 +472,7 @@ internal static class ConverterMigration
                 ClinicId = clinicId,
                 PatientId = patientId,
                 DoctorId = doctorId,
+                DepartmentId = departmentId,
             };
 
             // This is a deferred query, so it is evaluated against records at the point of use.
@@ -633,6 +635,7 @@ internal static class ConverterMigration
                 ClinicId = clinicId,
                 PatientId = patientId,
                 DoctorId = doctorId,
+                DepartmentId = departmentId,
             };
 
             var valid = records.Where(r => r.Status == RENRILIODataStatus.Valid);

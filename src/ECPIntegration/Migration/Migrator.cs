@@ -340,8 +340,8 @@ namespace RENRILIO.ECPIntegration.Migration
                     var docs = data[key];
                     Guid? lastDiagnosis = null;
                     List<Concept> PatientDiseases = new List<Concept>();
-                    // An exception in one protocol is swallowed and the loop moves on to the next
-                    // protocol, keeping the current buffer and diagnosis.
+                    // An exception in one protocol is counted as an error and the loop moves on to
+                    // the next protocol, keeping the current buffer and diagnosis.
                     for (int j = 0; j < docs.Count; j++)
                     {
                         try
@@ -429,8 +429,10 @@ namespace RENRILIO.ECPIntegration.Migration
                                 });
                             doc.Diagnosis = lastDiagnosis;
                         }
-                        catch
+                        catch (Exception e)
                         {
+                            Console.WriteLine(e.Message);
+                            this.state.TotalErrors++;
                         }
                     }
                     // The last block of a patient keeps the bound as its cancellation time set
@@ -458,26 +460,17 @@ namespace RENRILIO.ECPIntegration.Migration
         /// <summary>
         /// Collection names must start with "year_month", for example "2023_05_x": the first two
         /// parts joined give 202305, which sorts chronologically. A name with fewer than two
-        /// underscore parts or non-numeric parts throws here and aborts the whole sort.
+        /// underscore parts or non-numeric parts throws here and aborts the whole sort. The names
+        /// themselves are returned, suffix included, so each collection is read once.
         /// </summary>
         private List<string> SortCollectionNames(List<string> names)
         {
-            List<int> ns = names.Select(n =>
+            return names.OrderBy(n =>
             {
                 var cut = n.Split("_");
                 return int.Parse(cut[0] + cut[1]);
             }
             ).ToList();
-            ns.Sort();
-            // Rebuild "year_month" from the sorted number: 202305 gives year 2023 and month 5,
-            // written as "2023_05". Anything after the second part of the original name is not
-            // restored, so collections are looked up by this rebuilt name.
-            return ns.Select(n =>
-            {
-                int year = n / 100;
-                int month = n - year * 100;
-                return year.ToString() + "_" + (month >= 10 ? month.ToString() : "0" + month.ToString());
-            }).ToList();
         }
 
         /// <summary>
@@ -512,8 +505,8 @@ namespace RENRILIO.ECPIntegration.Migration
                     catch (Exception ex)
                     {
                     }
-                    // A conversion or write failure for one patient is swallowed and is not
-                    // counted in TotalErrors.
+                    // A conversion or write failure for one patient is counted in TotalErrors, and
+                    // the next patient follows.
                     try
                     {
                         List<RENRILIORecord> records;
@@ -527,6 +520,8 @@ namespace RENRILIO.ECPIntegration.Migration
                     }
                     catch (Exception ex)
                     {
+                        Console.WriteLine(ex.Message);
+                        this.state.TotalErrors++;
                     }
                 }
             }

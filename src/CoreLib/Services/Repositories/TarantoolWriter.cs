@@ -15,9 +15,9 @@ namespace RENRILIO.CoreLib.Services.Repositories
 {
     /// <summary>
     /// Writes RENRILIO records to Tarantool through the renrilio_save_records stored function. Connects in
-    /// the constructor and blocks until the connection is open.
+    /// the constructor and blocks until the connection is open; Dispose closes it.
     /// </summary>
-    public class TarantoolWriter
+    public class TarantoolWriter : IDisposable
     {
         private readonly Box _box;
 
@@ -26,6 +26,8 @@ namespace RENRILIO.CoreLib.Services.Repositories
             _box = new Box(new ClientOptions(connectionString));
             _box.Connect().Wait();
         }
+
+        public void Dispose() => _box.Dispose();
 
         public async Task AddRecords(IEnumerable<RENRILIORecord> records)
         {

@@ -24,6 +24,7 @@ namespace RENRILIO.ECPIntegration.Migration.Controllers
         private readonly Migrator _migrator;
         private static readonly MigrationState st = new MigrationState();
         static Task worker;
+        static readonly object workerLock = new object();
         public MigrationController(Migrator migrator)
         {
             _migrator = migrator;
@@ -34,14 +35,17 @@ namespace RENRILIO.ECPIntegration.Migration.Controllers
         {
             try
             {
-                if (worker == null || worker.IsCompleted)
+                lock (workerLock)
                 {
-                    worker = Task.Factory.StartNew(() => { _migrator.Convert(st.Length>3 ? st : "mongodb://mongodb.dbhost.example:27027/?readPreference=primary&directConnection=true&ssl=false").Wait(); });
-                    return "конвертация запущена!";
-                }
-                else
-                {
-                    return worker.Status.ToString();
+                    if (worker == null || worker.IsCompleted)
+                    {
+                        worker = Task.Factory.StartNew(() => { _migrator.Convert(st.Length>3 ? st : "mongodb://mongodb.dbhost.example:27027/?readPreference=primary&directConnection=true&ssl=false").Wait(); });
+                        return "конвертация запущена!";
+                    }
+                    else
+                    {
+                        return worker.Status.ToString();
+                    }
                 }
             }
             catch(Exception ee)
@@ -64,7 +68,7 @@ namespace RENRILIO.ECPIntegration.Migration.Controllers
         public async Task ReloadDataFromMongo([FromQuery]string mongoConnectionString, [FromQuery]string tntConnectionString)
         {
             var client = new MongoClient(mongoConnectionString);
-            var tnt = new TarantoolWriter( tntConnectionString);
+            using var tnt = new TarantoolWriter( tntConnectionString);
             var database = client.GetDatabase("RENRILIO");
             var collection = database.GetCollection<RENRILIORecord>("Records");
             var options = new FindOptions { BatchSize = 100 };
@@ -75,8 +79,8 @@ namespace RENRILIO.ECPIntegration.Migration.Controllers
                 try
                 {
                     var bb = cursor.Current.ToList();
-                    st.TotalRecordsSaved += bb.Count;
                     await tnt.AddRecords(bb);
+                    st.TotalRecordsSaved += bb.Count;
                 }
                 catch (Exception ee)
                 {
