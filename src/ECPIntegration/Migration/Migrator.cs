@@ -18,7 +18,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using UMKBCoreAPI.Api;
 using UMKBCoreAPI.Api.Keys;
@@ -123,28 +122,28 @@ namespace RENRILIO.ECPIntegration.Migration
             // connection string.
             string pgCnnstr = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
             MongoClient mongoClient2 = new MongoClient(pgCnnstr);
-            IMongoDatabase mapperDb = mongoClient2.GetDatabase("RENRILIO", null);
-            IMongoCollection<ProtDiaLink> mapper = mapperDb.GetCollection<ProtDiaLink>("MigrationLogs", null);
-            List<ProtDiaLink> links = await mapper.Find(Builders<ProtDiaLink>.Filter.Empty, (FindOptions)null).ToListAsync<ProtDiaLink>(default(CancellationToken));
+            IMongoDatabase mapperDb = mongoClient2.GetDatabase("RENRILIO");
+            IMongoCollection<ProtDiaLink> mapper = mapperDb.GetCollection<ProtDiaLink>("MigrationLogs");
+            List<ProtDiaLink> links = await mapper.Find(Builders<ProtDiaLink>.Filter.Empty).ToListAsync();
             Dictionary<string, ProtDiaLink> indexed = new Dictionary<string, ProtDiaLink>();
             try
             {
                 // Duplicate ids make ToDictionary throw. The index then stays empty, and every
                 // protocol is converted without a diagnosis.
-                indexed = links.ToDictionary<ProtDiaLink, string>((ProtDiaLink l) => l.id);
+                indexed = links.ToDictionary(l => l.id);
             }
             catch
             {
             }
             List<string> stopList = new List<string>();
             MongoClient mongoClient = new MongoClient(connectionString);
-            IMongoDatabase db = mongoClient.GetDatabase("ECP_Protocols", null);
-            List<string> names = await db.ListCollectionNames(default(ListCollectionNamesOptions), default(CancellationToken)).ToListAsync<string>(default(CancellationToken));
+            IMongoDatabase db = mongoClient.GetDatabase("ECP_Protocols");
+            List<string> names = await db.ListCollectionNames().ToListAsync();
             names = this.SortCollectionNames(names);
             bool brea = false;
             foreach (string name in names)
             {
-                List<BsonDocument> docs = await db.GetCollection<BsonDocument>(name, null).Find(Builders<BsonDocument>.Filter.Empty, (FindOptions)null).ToListAsync<BsonDocument>(default(CancellationToken));
+                List<BsonDocument> docs = await db.GetCollection<BsonDocument>(name).Find(Builders<BsonDocument>.Filter.Empty).ToListAsync();
                 this.state.TotalECPProtocolsReaded += docs.Count;
                 // The documents are read and counted before this check, so the collection that
                 // triggers a break is still counted in TotalECPProtocolsReaded.
@@ -156,7 +155,7 @@ namespace RENRILIO.ECPIntegration.Migration
                 {
                     try
                     {
-                        CheckLog doc3 = BsonSerializer.Deserialize<CheckLog>(bson, null);
+                        CheckLog doc3 = BsonSerializer.Deserialize<CheckLog>(bson);
                         if (!stopList.Contains(doc3.patientid))
                         {
                             Guid? diag = null;
@@ -164,7 +163,7 @@ namespace RENRILIO.ECPIntegration.Migration
                             ProtDiaLink pdl;
                             if (indexed.TryGetValue(doc3.id, out pdl))
                             {
-                                diag = new Guid?(pdl.Diagnosis);
+                                diag = pdl.Diagnosis;
                                 disiseas = pdl.disiseas;
                                 this.state.TotalProtocolsConvertedWithDiagnos++;
                             }
@@ -173,7 +172,7 @@ namespace RENRILIO.ECPIntegration.Migration
                             // patient, doctor, clinic, status and times.
                             ConverterMigration.Convert2(doc3, true, diag, disiseas, out res);
                             List<RENRILIORecord> recs;
-                            ConverterMigration.GetPatientsDiseseases(doc3.patient, res[0].PatientId, res[0].DoctorId, res[0].ClinicId, res[0].DepartmentId, new RENRILIODataStatus?(res[0].Status), new DateTime?(res[0].CancellationTime), new DateTime?(res[0].CreationTime), out recs);
+                            ConverterMigration.GetPatientsDiseseases(doc3.patient, res[0].PatientId, res[0].DoctorId, res[0].ClinicId, res[0].DepartmentId, res[0].Status, res[0].CancellationTime, res[0].CreationTime, out recs);
                             if (res.Any())
                             {
                                 if (doc3.warnings != null)
@@ -209,7 +208,7 @@ namespace RENRILIO.ECPIntegration.Migration
                                                         Level = 0xFD,
                                                         StartId = res[0].HeaderId,
                                                         ValueA = w.Item2.value,
-                                                        BsonValue = w.Item2.ToBsonDocument(null, null),
+                                                        BsonValue = w.Item2.ToBsonDocument(),
                                                     };
                                                     res.Add(record);
                                                 }
@@ -221,17 +220,13 @@ namespace RENRILIO.ECPIntegration.Migration
                                     }
                                 }
                             }
-                            int num = this.state.TotalProtocolsConverted;
-                            this.state.TotalProtocolsConverted = num + 1;
-                            num = this.state.TotalRecordsCreated;
-                            this.state.TotalRecordsCreated = num + res.Count;
+                            this.state.TotalProtocolsConverted++;
+                            this.state.TotalRecordsCreated += res.Count;
                             // Counters are updated around the write, so a failed write leaves
                             // TotalRecordsCreated above TotalRecordsSaved by that protocol's
                             // record count.
                             await this._writer.AddRecordsTree(res);
-                            num = this.state.TotalRecordsSaved;
-                            this.state.TotalRecordsSaved = num + res.Count;
-                            res = (List<RENRILIORecord>?)null;
+                            this.state.TotalRecordsSaved += res.Count;
                         }
                     }
                     catch (Exception ex)
@@ -256,11 +251,11 @@ namespace RENRILIO.ECPIntegration.Migration
             List<RENRILIORecord> buffer = new List<RENRILIORecord>();
             CheckLogComparer comparer = new CheckLogComparer();
             Dictionary<ulong, List<CheckLog2>> data = new Dictionary<ulong, List<CheckLog2>>();
-            List<ECPLib.Common.Patient.Models.Patient> patientList = new List<ECPLib.Common.Patient.Models.Patient>();
+            List<Patient> patientList = new List<Patient>();
             MongoClient mongoClient2 = new MongoClient(connectionString);
-            IMongoDatabase db = mongoClient2.GetDatabase("ECP_Protocols", null);
+            IMongoDatabase db = mongoClient2.GetDatabase("ECP_Protocols");
             bool brea = false;
-            List<string> names = db.ListCollectionNames((ListCollectionNamesOptions)null, default(CancellationToken)).ToList<string>(default(CancellationToken));
+            List<string> names = db.ListCollectionNames().ToList();
             names = this.SortCollectionNames(names);
             foreach (string name in names)
             {
@@ -272,11 +267,11 @@ namespace RENRILIO.ECPIntegration.Migration
                 {
                     break;
                 }
-                IFindFluent<BsonDocument, BsonDocument> find = db.GetCollection<BsonDocument>(name, null).Find<BsonDocument>(Builders<BsonDocument>.Filter.Empty, (FindOptions)null);
-                using IAsyncCursor<BsonDocument> cursor = find.ToCursor(default(CancellationToken));
+                IFindFluent<BsonDocument, BsonDocument> find = db.GetCollection<BsonDocument>(name).Find(Builders<BsonDocument>.Filter.Empty);
+                using IAsyncCursor<BsonDocument> cursor = find.ToCursor();
                 // The whole collection is buffered before deserializing, so the cursor is fully
                 // read even when some documents fail to convert.
-                while (cursor.MoveNext(default))
+                while (cursor.MoveNext())
                 {
                     foreach (BsonDocument bcd in cursor.Current)
                     {
@@ -287,7 +282,7 @@ namespace RENRILIO.ECPIntegration.Migration
                 {
                     try
                     {
-                        CheckLog2 doc3 = BsonSerializer.Deserialize<CheckLog2>(bson, null);
+                        CheckLog2 doc3 = BsonSerializer.Deserialize<CheckLog2>(bson);
                         ulong pid;
                         // Protocols without a patient or with a non-numeric patient id are skipped
                         // silently. They count neither as read nor as errors.
@@ -327,8 +322,8 @@ namespace RENRILIO.ECPIntegration.Migration
 
             string pgCnnstr = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
             MongoClient mongoClient2 = new MongoClient(pgCnnstr);
-            IMongoDatabase mapperDb = mongoClient2.GetDatabase("RENRILIO", null);
-            IMongoCollection<ProtDiaLink> mapper = mapperDb.GetCollection<ProtDiaLink>("MigrationLogs", null);
+            IMongoDatabase mapperDb = mongoClient2.GetDatabase("RENRILIO");
+            IMongoCollection<ProtDiaLink> mapper = mapperDb.GetCollection<ProtDiaLink>("MigrationLogs");
 
             List<string> stopListProtocols = new List<string>();
 
@@ -395,7 +390,6 @@ namespace RENRILIO.ECPIntegration.Migration
                                         buffer.Clear();
                                     }
                                     buffer = recs;
-                                    recs = (List<RENRILIORecord>?)null;
                                 }
                             }
                             else
@@ -448,7 +442,7 @@ namespace RENRILIO.ECPIntegration.Migration
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
-                    this.state.TotalErrors = this.state.TotalErrors + 1;
+                    this.state.TotalErrors++;
                 }
                 // The patient's protocol list is dropped once processed to release memory before
                 // the next patient.
@@ -480,18 +474,18 @@ namespace RENRILIO.ECPIntegration.Migration
         public async Task ConvertPatients(string connectionString, DateTime? _bound = null)
         {
             List<string> stopList = new List<string> { };
-            List<ECPLib.Common.Patient.Models.Patient> patients;
+            List<Patient> patients;
             DateTime bound = _bound ?? DateTime.UtcNow;
             Encryptor encryptor = new Encryptor(Password);
             MongoClient mongoClient = new MongoClient(connectionString);
-            IMongoDatabase db = mongoClient.GetDatabase("ECP_Protocols", null);
-            IMongoDatabase db2 = mongoClient.GetDatabase("ECP", null);
-            IMongoCollection<ECPLib.Common.Patient.Models.Patient> pats = db2.GetCollection<ECPLib.Common.Patient.Models.Patient>("Patients", null);
-            patients = await pats.Find(Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Empty, (FindOptions)null).ToListAsync<ECPLib.Common.Patient.Models.Patient>(default(CancellationToken));
+            IMongoDatabase db = mongoClient.GetDatabase("ECP_Protocols");
+            IMongoDatabase db2 = mongoClient.GetDatabase("ECP");
+            IMongoCollection<Patient> pats = db2.GetCollection<Patient>("Patients");
+            patients = await pats.Find(Builders<Patient>.Filter.Empty).ToListAsync();
             // The year 3000 is the open-ended cancellation time for current patient data.
             DateTime date = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             DateTime end = new DateTime(3000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            foreach (ECPLib.Common.Patient.Models.Patient pat in patients)
+            foreach (Patient pat in patients)
             {
                 ulong id;
                 if (!stopList.Contains(pat.id) && ulong.TryParse(pat.id, out id))
@@ -510,13 +504,10 @@ namespace RENRILIO.ECPIntegration.Migration
                     try
                     {
                         List<RENRILIORecord> records;
-                        ConverterMigration.ConvertPatient(pat, id, ECPSystemConstants.SystemECPDoctor, ECPSystemConstants.SystemECPLPU, null, new RENRILIODataStatus?(RENRILIODataStatus.User),  end, bound, out records);
-                        int num = this.state.TotalRecordsCreated;
-                        this.state.TotalRecordsCreated = num + records.Count;
+                        ConverterMigration.ConvertPatient(pat, id, ECPSystemConstants.SystemECPDoctor, ECPSystemConstants.SystemECPLPU, null, RENRILIODataStatus.User,  end, bound, out records);
+                        this.state.TotalRecordsCreated += records.Count;
                         await this._writer.AddRecordsTree(records);
-                        num = this.state.TotalRecordsSaved;
-                        this.state.TotalRecordsSaved = num + records.Count;
-                        records = null;
+                        this.state.TotalRecordsSaved += records.Count;
                     }
                     catch (Exception ex)
                     {
@@ -539,19 +530,18 @@ namespace RENRILIO.ECPIntegration.Migration
             
             Encryptor encryptor = new Encryptor(Password);
             MongoClient mongoClient = new MongoClient(connectionString);
-            IMongoDatabase db2 = mongoClient.GetDatabase("ECP", null);
-            IMongoCollection<ECPLib.Common.Patient.Models.Patient> pats = db2.GetCollection<ECPLib.Common.Patient.Models.Patient>("Patients", null);
-            ECPLib.Common.Patient.Models.Patient pat = await pats.Find(Builders<ECPLib.Common.Patient.Models.Patient>.Filter.Eq<string>((ECPLib.Common.Patient.Models.Patient p) => p.id, id.ToString()), (FindOptions)null).FirstOrDefaultAsync<ECPLib.Common.Patient.Models.Patient>(default(CancellationToken));
+            IMongoDatabase db2 = mongoClient.GetDatabase("ECP");
+            IMongoCollection<Patient> pats = db2.GetCollection<Patient>("Patients");
+            Patient pat = await pats.Find(Builders<Patient>.Filter.Eq(p => p.id, id.ToString())).FirstOrDefaultAsync();
             try
             {
-                ECPLib.Common.Patient.Models.Patient obj = pat;
-                Cipher.DecryptPatient(obj, encryptor);
+                Cipher.DecryptPatient(pat, encryptor);
             }
             catch
             {
             }
             List<RENRILIORecord> records;
-            ConverterMigration.ConvertPatient(pat, id, ECPSystemConstants.SystemECPDoctor, ECPSystemConstants.SystemECPLPU, null, new RENRILIODataStatus?(RENRILIODataStatus.User), end, DateTime.UtcNow, out records);
+            ConverterMigration.ConvertPatient(pat, id, ECPSystemConstants.SystemECPDoctor, ECPSystemConstants.SystemECPLPU, null, RENRILIODataStatus.User, end, DateTime.UtcNow, out records);
             await this._writer.AddRecordsTree(records);
         }
     }
