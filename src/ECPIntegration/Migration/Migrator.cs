@@ -117,12 +117,12 @@ namespace RENRILIO.ECPIntegration.Migration
         /// </summary>
         public async Task LoadCollections(string connectionString)
         {
-            Encryptor encryptor2 = new Encryptor(Password);
+            Encryptor encryptor = new Encryptor(Password);
             // The link store is read from the MONGO_DB_CNNSTR database, not from the source
             // connection string.
-            string pgCnnstr = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
-            MongoClient mongoClient2 = new MongoClient(pgCnnstr);
-            IMongoDatabase mapperDb = mongoClient2.GetDatabase("RENRILIO");
+            string storeConnectionString = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
+            MongoClient storeClient = new MongoClient(storeConnectionString);
+            IMongoDatabase mapperDb = storeClient.GetDatabase("RENRILIO");
             IMongoCollection<ProtDiaLink> mapper = mapperDb.GetCollection<ProtDiaLink>("MigrationLogs");
             List<ProtDiaLink> links = await mapper.Find(Builders<ProtDiaLink>.Filter.Empty).ToListAsync();
             Dictionary<string, ProtDiaLink> indexed = new Dictionary<string, ProtDiaLink>();
@@ -155,13 +155,13 @@ namespace RENRILIO.ECPIntegration.Migration
                 {
                     try
                     {
-                        CheckLog doc3 = BsonSerializer.Deserialize<CheckLog>(bson);
-                        if (!stopList.Contains(doc3.patientid))
+                        CheckLog checkLog = BsonSerializer.Deserialize<CheckLog>(bson);
+                        if (!stopList.Contains(checkLog.patientid))
                         {
                             Guid? diag = null;
                             List<string> disiseas = new List<string>();
                             ProtDiaLink pdl;
-                            if (indexed.TryGetValue(doc3.id, out pdl))
+                            if (indexed.TryGetValue(checkLog.id, out pdl))
                             {
                                 diag = pdl.Diagnosis;
                                 disiseas = pdl.disiseas;
@@ -170,14 +170,14 @@ namespace RENRILIO.ECPIntegration.Migration
                             List<RENRILIORecord> res;
                             // res[0] is treated as the protocol header. The records below copy its
                             // patient, doctor, clinic, status and times.
-                            ConverterMigration.Convert2(doc3, true, diag, disiseas, out res);
+                            ConverterMigration.Convert2(checkLog, true, diag, disiseas, out res);
                             List<RENRILIORecord> recs;
-                            ConverterMigration.GetPatientsDiseseases(doc3.patient, res[0].PatientId, res[0].DoctorId, res[0].ClinicId, res[0].DepartmentId, res[0].Status, res[0].CancellationTime, res[0].CreationTime, out recs);
+                            ConverterMigration.GetPatientsDiseseases(checkLog.patient, res[0].PatientId, res[0].DoctorId, res[0].ClinicId, res[0].DepartmentId, res[0].Status, res[0].CancellationTime, res[0].CreationTime, out recs);
                             if (res.Any())
                             {
-                                if (doc3.warnings != null)
+                                if (checkLog.warnings != null)
                                 {
-                                    List<(string, Warning)> warnings = Converter.ProcessWarnings(doc3.warnings);
+                                    List<(string, Warning)> warnings = Converter.ProcessWarnings(checkLog.warnings);
                                     foreach ((string, Warning) w in warnings)
                                     {
                                         if (w.Item2 != null)
@@ -245,15 +245,15 @@ namespace RENRILIO.ECPIntegration.Migration
         public async Task<Dictionary<ulong, List<CheckLog2>>> GetData(string connectionString)
         {
             await Task.Delay(0);
-            string pgCnnstr = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
-            MongoClient mongoClient3 = new MongoClient(pgCnnstr);
+            string storeConnectionString = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
+            MongoClient storeClient = new MongoClient(storeConnectionString);
             Encryptor encryptor = new Encryptor(Password);
             List<RENRILIORecord> buffer = new List<RENRILIORecord>();
             CheckLogComparer comparer = new CheckLogComparer();
             Dictionary<ulong, List<CheckLog2>> data = new Dictionary<ulong, List<CheckLog2>>();
             List<Patient> patientList = new List<Patient>();
-            MongoClient mongoClient2 = new MongoClient(connectionString);
-            IMongoDatabase db = mongoClient2.GetDatabase("ECP_Protocols");
+            MongoClient mongoClient = new MongoClient(connectionString);
+            IMongoDatabase db = mongoClient.GetDatabase("ECP_Protocols");
             bool brea = false;
             List<string> names = db.ListCollectionNames().ToList();
             names = this.SortCollectionNames(names);
@@ -282,17 +282,17 @@ namespace RENRILIO.ECPIntegration.Migration
                 {
                     try
                     {
-                        CheckLog2 doc3 = BsonSerializer.Deserialize<CheckLog2>(bson);
+                        CheckLog2 checkLog = BsonSerializer.Deserialize<CheckLog2>(bson);
                         ulong pid;
                         // Protocols without a patient or with a non-numeric patient id are skipped
                         // silently. They count neither as read nor as errors.
-                        if (doc3.patient is not null && ulong.TryParse(doc3.patient.id, out pid))
+                        if (checkLog.patient is not null && ulong.TryParse(checkLog.patient.id, out pid))
                         {
                             if (!data.ContainsKey(pid))
                             {
                                 data.TryAdd(pid, new());
                             }
-                            data[pid].Add(doc3);
+                            data[pid].Add(checkLog);
 
                             this.state.TotalECPProtocolsReaded++;
                         }
@@ -318,11 +318,11 @@ namespace RENRILIO.ECPIntegration.Migration
         /// </summary>
         public async Task WriteDisiseasesHistory(Dictionary<ulong, List<CheckLog2>> data, DateTime bound)
         {
-            Encryptor encryptor2 = new Encryptor(Password);
+            Encryptor encryptor = new Encryptor(Password);
 
-            string pgCnnstr = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
-            MongoClient mongoClient2 = new MongoClient(pgCnnstr);
-            IMongoDatabase mapperDb = mongoClient2.GetDatabase("RENRILIO");
+            string storeConnectionString = Environment.GetEnvironmentVariable("MONGO_DB_CNNSTR");
+            MongoClient storeClient = new MongoClient(storeConnectionString);
+            IMongoDatabase mapperDb = storeClient.GetDatabase("RENRILIO");
             IMongoCollection<ProtDiaLink> mapper = mapperDb.GetCollection<ProtDiaLink>("MigrationLogs");
 
             List<string> stopListProtocols = new List<string>();
@@ -479,8 +479,8 @@ namespace RENRILIO.ECPIntegration.Migration
             Encryptor encryptor = new Encryptor(Password);
             MongoClient mongoClient = new MongoClient(connectionString);
             IMongoDatabase db = mongoClient.GetDatabase("ECP_Protocols");
-            IMongoDatabase db2 = mongoClient.GetDatabase("ECP");
-            IMongoCollection<Patient> pats = db2.GetCollection<Patient>("Patients");
+            IMongoDatabase ecpDb = mongoClient.GetDatabase("ECP");
+            IMongoCollection<Patient> pats = ecpDb.GetCollection<Patient>("Patients");
             patients = await pats.Find(Builders<Patient>.Filter.Empty).ToListAsync();
             // The year 3000 is the open-ended cancellation time for current patient data.
             DateTime date = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -530,8 +530,8 @@ namespace RENRILIO.ECPIntegration.Migration
             
             Encryptor encryptor = new Encryptor(Password);
             MongoClient mongoClient = new MongoClient(connectionString);
-            IMongoDatabase db2 = mongoClient.GetDatabase("ECP");
-            IMongoCollection<Patient> pats = db2.GetCollection<Patient>("Patients");
+            IMongoDatabase ecpDb = mongoClient.GetDatabase("ECP");
+            IMongoCollection<Patient> pats = ecpDb.GetCollection<Patient>("Patients");
             Patient pat = await pats.Find(Builders<Patient>.Filter.Eq(p => p.id, id.ToString())).FirstOrDefaultAsync();
             try
             {
