@@ -125,10 +125,10 @@ public class ConverterMigrationTests
     }
 
     [Fact]
-    public void Convert2_WithStart_SetsStartIdAndEveryRootId()
+    public void ConvertWithDiagnosis_SetsStartIdAndEveryRootId()
     {
         var start = Guid.NewGuid();
-        ConverterMigration.Convert2(Log([D("1"), D("2")]), true, start, [], out var records);
+        ConverterMigration.ConvertWithDiagnosis(Log([D("1"), D("2")]), true, start, [], out var records);
         Assert.Equal(start, records.Single(r => r.EndId == ConverterConstants.Pharm).StartId.Guid);
         Assert.All(records, r => Assert.Equal(start, r.RootId.Guid));
     }

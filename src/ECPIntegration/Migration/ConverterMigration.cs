@@ -62,7 +62,7 @@ internal static class ConverterMigration
     /// every record.
     /// </summary>
     public static bool ConvertPatient(Patient patient, ulong patientId, ulong doctorId, ulong clinicId, ulong? departmentId,
-        RENRILIODataStatus? status, DateTime? CancelledAt, DateTime? creayedAt,
+        RENRILIODataStatus? status, DateTime? CancelledAt, DateTime? createdAt,
         out List<RENRILIORecord> records)
     {
         records = new List<RENRILIORecord>();
@@ -282,9 +282,9 @@ internal static class ConverterMigration
         if (CancelledAt != null)
             foreach (var record in records)
                 record.CancellationTime = CancelledAt.Value;
-        if(creayedAt != null)
+        if(createdAt != null)
             foreach(var record in records)
-                record.CreationTime = creayedAt.Value;
+                record.CreationTime = createdAt.Value;
         // This always returns true, because the information record is always added.
         return records.Count > 0;
     }
@@ -357,7 +357,7 @@ internal static class ConverterMigration
             }
             // checkLog.date is taken as Unix epoch milliseconds; for example, 86400000 gives
             // 1970-01-02. The DateTime kind here is Unspecified, unlike the Utc kind used for
-            // drug.date in ParseDrug2.
+            // drug.date in ParseDrug.
             var creationTime = new DateTime(1970, 1, 1).AddMilliseconds(checkLog.date);
             // The check log is stored whole as the protocol's document, minus the drug and group
             // lists. Those are emitted as separate records instead.
@@ -392,8 +392,8 @@ internal static class ConverterMigration
                         _ = child.Check(errorLog);
                         if (throwIfNeed)
                             errorLog.ThrowIfNeed();
-                        var records1 = ConvDrug(child, patientId, doctorId, clinicId, departmentId, id, creationTime, drugRecords[0].Id);
-                        childRecords.AddRange(records1);
+                        var childDrugRecords = ConvDrug(child, patientId, doctorId, clinicId, departmentId, id, creationTime, drugRecords[0].Id);
+                        childRecords.AddRange(childDrugRecords);
                     }
 
                     // Order of precedence: a deleted group forces all its children to Deleted with
@@ -523,7 +523,7 @@ internal static class ConverterMigration
     /// This works the same as Convert, but when start is given it also sets the protocol's StartId
     /// and every produced record's RootId from that Guid. The dises argument is not read here.
     /// </summary>
-    public static void Convert2(CheckLog checkLog, bool throwIfNeed, Guid? start, List<string> dises, out List<RENRILIORecord> records)
+    public static void ConvertWithDiagnosis(CheckLog checkLog, bool throwIfNeed, Guid? start, List<string> dises, out List<RENRILIORecord> records)
     {
         records = new List<RENRILIORecord>();
         var errorLog = new StringBuilder();
@@ -564,8 +564,8 @@ internal static class ConverterMigration
                         _ = child.Check(errorLog);
                         if (throwIfNeed)
                             errorLog.ThrowIfNeed();
-                        var records1 = ConvDrug(child, patientId, doctorId, clinicId, departmentId, id, creationTime, drugRecords[0].Id);
-                        childRecords.AddRange(records1);
+                        var childDrugRecords = ConvDrug(child, patientId, doctorId, clinicId, departmentId, id, creationTime, drugRecords[0].Id);
+                        childRecords.AddRange(childDrugRecords);
                     }
 
                     if (drugRecords[0].Status == RENRILIODataStatus.Deleted)
@@ -691,14 +691,14 @@ internal static class ConverterMigration
         RENRILIOId? parent = default)
     {
         var records = new List<RENRILIORecord>();
-        var drugRecord = ParseDrug2(drug, patientId, doctorId, clinicId, department, protocolId,
+        var drugRecord = ParseDrug(drug, patientId, doctorId, clinicId, department, protocolId,
             creationTime, parent);
         records.Add(drugRecord);
-        records.AddRange(ExtractFacts2(drug, drugRecord));
+        records.AddRange(ExtractFacts(drug, drugRecord));
         return records;
     }
 
-    internal static RENRILIORecord ParseDrug2(Drug drug, ulong patientId,
+    internal static RENRILIORecord ParseDrug(Drug drug, ulong patientId,
         ulong? doctorId, ulong? clinicId, ulong? department, RENRILIOId protocolId, DateTime creationTime,
         RENRILIOId? parent = default)
     {
@@ -713,14 +713,14 @@ internal static class ConverterMigration
 
             // A drug.date of 0 means no own date, so the check log time is used instead. Otherwise
             // the value is epoch milliseconds in UTC.
-            DateTime creationTime2 = drug.date == 0 ? creationTime
-                : new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(drug.date);
+            DateTime drugCreationTime = drug.date == 0 ? creationTime
+                : DateTime.UnixEpoch.AddMilliseconds(drug.date);
 
             var bson = drug.ToBsonDocument();
             var bytes = BytesParser.ConvertTextByUTF8(drug.key);
             return new RENRILIORecord(protocolId, protocolId, bson)
             {
-                CreationTime = creationTime2,
+                CreationTime = drugCreationTime,
                 CancellationTime = cancellationTime,
                 ParentId = parent,
                 Level = 3010,
@@ -741,7 +741,7 @@ internal static class ConverterMigration
         throw new ArgumentException("");
     }
 
-    internal static List<RENRILIORecord> ExtractFacts2(Drug drug, RENRILIORecord drugRecord)
+    internal static List<RENRILIORecord> ExtractFacts(Drug drug, RENRILIORecord drugRecord)
     {
         var records = new List<RENRILIORecord>();
         // The active-substance record has no parent and is keyed only by drugRecord's header. It

@@ -170,7 +170,7 @@ namespace RENRILIO.ECPIntegration.Migration
                             List<RENRILIORecord> res;
                             // res[0] is treated as the protocol header. The records below copy its
                             // patient, doctor, clinic, status and times.
-                            ConverterMigration.Convert2(checkLog, true, diag, disiseas, out res);
+                            ConverterMigration.ConvertWithDiagnosis(checkLog, true, diag, disiseas, out res);
                             List<RENRILIORecord> recs;
                             ConverterMigration.GetPatientsDiseseases(checkLog.patient, res[0].PatientId, res[0].DoctorId, res[0].ClinicId, res[0].DepartmentId, res[0].Status, res[0].CancellationTime, res[0].CreationTime, out recs);
                             if (res.Any())
