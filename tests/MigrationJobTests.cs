@@ -153,7 +153,7 @@ public class MigrationJobTests : IDisposable
         }).ToList();
         await new RENRILIORecordsRepository(_mongo).AddRecordsTree(records);
         var reload = $"/Migration/ReloadDataFromMongo?mongoConnectionString={_mongo}&tntConnectionString={tnt}";
-        var st = (MigrationState)typeof(MigrationController).GetField("st", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var st = (MigrationState)typeof(MigrationController).GetField("reloadState", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         var (read, errors) = (st.TotalRecordsSaved, st.TotalErrors);
 
         (await _client.GetAsync(reload)).EnsureSuccessStatusCode();

@@ -22,7 +22,7 @@ namespace RENRILIO.ECPIntegration.Migration.Controllers
     public class MigrationController : ControllerBase
     {
         private readonly Migrator _migrator;
-        private static readonly MigrationState st = new MigrationState();
+        private static readonly MigrationState reloadState = new MigrationState();
         static Task worker;
         static readonly object workerLock = new object();
         public MigrationController(Migrator migrator)
@@ -78,14 +78,14 @@ namespace RENRILIO.ECPIntegration.Migration.Controllers
             {
                 try
                 {
-                    var bb = cursor.Current.ToList();
-                    await tnt.AddRecords(bb);
-                    st.TotalRecordsSaved += bb.Count;
+                    var batch = cursor.Current.ToList();
+                    await tnt.AddRecords(batch);
+                    reloadState.TotalRecordsSaved += batch.Count;
                 }
                 catch (Exception ee)
                 {
                     Console.WriteLine(ee.Message);
-                    st.TotalErrors++;
+                    reloadState.TotalErrors++;
                 }
             }
         }
@@ -93,7 +93,7 @@ namespace RENRILIO.ECPIntegration.Migration.Controllers
         public async Task<int> ReloadState()
         {
          
-           return  st.TotalRecordsSaved;
+           return  reloadState.TotalRecordsSaved;
         }
     }
 }
